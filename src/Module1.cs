@@ -30,9 +30,9 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitbegin_app_domain;
+    internal static void** __onexitbegin_app_domain;
     [FixedAddressValueType]
-    internal static delegate*<void>* __onexitend_app_domain;
+    internal static void** __onexitend_app_domain;
     [FixedAddressValueType]
     internal static void* processLockHandle;
     [FixedAddressValueType]
@@ -564,7 +564,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Allocates 128 bytes, which is room for 32 four-byte entries and matches the size recorded as
+    /// Allocates room for 32 entries of a pointer's size, which matches the size recorded as
     /// 32. Both ends start encoded and equal, meaning the list is empty. The return value is 1
     /// whether or not the lock was obtained.
     /// </summary>
@@ -574,8 +574,8 @@ internal unsafe partial class Module1
         bool flag = TryProcessLock() == true;
         if (flag)
         {
-            System.IntPtr intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
+            System.IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(void*));
+            __onexitbegin_app_domain = (void**)_encode_pointer(intPtr.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
             // __clean_type_info_names is registered first, so the cached type names are freed when
