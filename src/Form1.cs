@@ -194,9 +194,11 @@ namespace ImageSeg
             {
                 for (int p = 0; p < width * height; p++)
                 {
-                    foreach (int q in new[] { p % width + 1 < width ? p + 1 : -1, p + width < width * height ? p + width : -1 })
+                    // The right neighbour, then the one below.
+                    for (int down = 0; down < 2; down++)
                     {
-                        if (q < 0)
+                        int q = down == 0 ? p + 1 : p + width;
+                        if (down == 0 ? q % width == 0 : q >= width * height)
                         {
                             continue;
                         }
