@@ -155,7 +155,7 @@ internal unsafe partial class Module1
     internal static void set_orphan(Graph* graph_st, Graph.node_st* node)
     {
         *(int*)((byte*)node + 8) = 2;
-        Graph.nodeptr_st* orphan = gv((au*)(*(int*)((byte*)graph_st + 12)));
+        Graph.nodeptr_st* orphan = gv((Block*)(*(int*)((byte*)graph_st + 12)));
         *(int*)orphan = (int)node;
         *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph_st + 48);
         *(int*)((byte*)graph_st + 48) = (int)orphan;
@@ -281,7 +281,7 @@ internal unsafe partial class Module1
         {
             prepare_graph(graph_st);
         }
-        au* pool = (au*)@new(16u);
+        Block* pool = (Block*)@new(16u);
         BlockInit(pool, 8, (delegate*<sbyte*, void>)(void*)(*(int*)((byte*)graph_st + 16)));
         *(int*)((byte*)graph_st + 12) = (int)pool;
         for (int offset = 32; offset <= 56; offset += 4)
@@ -373,7 +373,7 @@ internal unsafe partial class Module1
     /// Takes an item from the pool's free list, first adding a block of 128 items with @new when
     /// the list is empty. A block holds the next block at +0 and its items from +4.
     /// </summary>
-    internal static Graph.nodeptr_st* gv(au* block)
+    internal static Graph.nodeptr_st* gv(Block* block)
     {
         if (*(int*)((byte*)block + 8) == 0)
         {

@@ -14,19 +14,19 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static double infinity;
     [FixedAddressValueType]
-    internal static c.Progress.State vtablesProgress;
+    internal static CrtImplementationDetails.Progress.State vtablesProgress;
     [FixedAddressValueType]
     internal static double maxValue;
     [FixedAddressValueType]
     internal static bool isDefaultDomain;
     [FixedAddressValueType]
-    internal static c.Progress.State nativeProgress;
+    internal static CrtImplementationDetails.Progress.State nativeProgress;
     [FixedAddressValueType]
     internal static int domainInitialized;
     [FixedAddressValueType]
-    internal static c.Progress.State perProcessProgress;
+    internal static CrtImplementationDetails.Progress.State perProcessProgress;
     [FixedAddressValueType]
-    internal static c.Progress.State perAppDomainProgress;
+    internal static CrtImplementationDetails.Progress.State perAppDomainProgress;
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
     [FixedAddressValueType]
@@ -38,15 +38,15 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static int processLockCount;
     [FixedAddressValueType]
-    internal static l typeDescriptor;
+    internal static TypeDescriptor typeDescriptor;
     [FixedAddressValueType]
     internal static _s__RTTICompleteObjectLocator completeObjectLocator;
     [FixedAddressValueType]
-    internal static a.m baseClassArray;
+    internal static _s__RTTIBaseClassArray baseClassArray;
     [FixedAddressValueType]
     internal static _s__RTTIClassHierarchyDescriptor classHierarchyDescriptor;
     [FixedAddressValueType]
-    internal static n secondTypeDescriptor;
+    internal static TypeDescriptor secondTypeDescriptor;
     [FixedAddressValueType]
     internal static _s__RTTIBaseClassDescriptor2 baseClassDescriptor;
     [FixedAddressValueType]
@@ -260,38 +260,38 @@ internal unsafe partial class Module1
 
     internal static void ResetPerProcessProgress()
     {
-        perProcessProgress = c.Progress.State.NotStarted;
+        perProcessProgress = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static void ResetNativeProgress()
     {
-        nativeProgress = c.Progress.State.NotStarted;
+        nativeProgress = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static void ResetPerAppDomainProgress()
     {
-        perAppDomainProgress = c.Progress.State.NotStarted;
+        perAppDomainProgress = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     internal static void ResetVtablesProgress()
     {
-        vtablesProgress = c.Progress.State.NotStarted;
+        vtablesProgress = CrtImplementationDetails.Progress.State.NotStarted;
     }
 
     /// <summary>
     /// Layout: a handle at +0, where -1 means none; a cookie at +4, where 0 means not active; and a
     /// GC root at +8 that holds the failure message.
     /// </summary>
-    internal static c.ActivationContext* ActivationContextInit(c.ActivationContext* context)
+    internal static CrtImplementationDetails.ActivationContext* ActivationContextInit(CrtImplementationDetails.ActivationContext* context)
     {
         *(int*)context = -1;
         *(int*)((byte*)context + 4) = 0;
-        GcRootInit((h*)((byte*)context + 8));
+        GcRootInit((GcRoot*)((byte*)context + 8));
         return context;
     }
 
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
-    internal static void ActivationContextEnter(c.ActivationContext* context)
+    internal static void ActivationContextEnter(CrtImplementationDetails.ActivationContext* context)
     {
         uint handle = (uint)(*(int*)context);
         if (handle != uint.MaxValue)
@@ -301,7 +301,7 @@ internal unsafe partial class Module1
     }
 
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
-    internal static void ActivationContextLeave(c.ActivationContext* context)
+    internal static void ActivationContextLeave(CrtImplementationDetails.ActivationContext* context)
     {
         if (*(int*)context != -1)
         {
@@ -311,7 +311,7 @@ internal unsafe partial class Module1
                 *(int*)((byte*)context + 4) = 0;
                 if (DeactivateActCtx(0u, cookie) == 0)
                 {
-                    h* message = (h*)((byte*)context + 8);
+                    GcRoot* message = (GcRoot*)((byte*)context + 8);
                     GcRootAssign(message, "The C++ module failed to Deactivate WinSXS Activation Context.\n");
                     gx(GcRootGet(message));
                 }
@@ -320,7 +320,7 @@ internal unsafe partial class Module1
     }
 
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
-    internal static void ActivationContextRelease(c.ActivationContext* context)
+    internal static void ActivationContextRelease(CrtImplementationDetails.ActivationContext* context)
     {
         // Release leaves first and then sets the handle back to -1, so repeated calls do nothing.
         if (*(int*)context != -1)
@@ -332,9 +332,9 @@ internal unsafe partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static void RegisterUnloadHandler(c.LanguageSupport* support)
+    internal static void RegisterUnloadHandler(CrtImplementationDetails.LanguageSupport* support)
     {
-        GcRootAssign((h*)support, "The C++ module failed to load during registration for the unload events.\n");
+        GcRootAssign((GcRoot*)support, "The C++ module failed to load during registration for the unload events.\n");
         ha(new EventHandler(DomainUnload));
     }
 
@@ -358,7 +358,7 @@ internal unsafe partial class Module1
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success),
     DebuggerStepThrough]
-    internal static void Cleanup(c.LanguageSupport* support, Exception innerException)
+    internal static void Cleanup(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
     {
         try
         {
@@ -374,31 +374,31 @@ internal unsafe partial class Module1
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success),
     DebuggerStepThrough]
-    internal static void Initialize(c.LanguageSupport* support)
+    internal static void Initialize(CrtImplementationDetails.LanguageSupport* support)
     {
         // The failure message is stored in the root before the work starts, so the catch block can
         // read it back. Exit callbacks are run before the load exception is raised.
         try
         {
-            GcRootAssign((h*)support, "The C++ module failed to load.\n");
+            GcRootAssign((GcRoot*)support, "The C++ module failed to load.\n");
             dv(support);
         }
         catch (Exception e)
         {
             Cleanup(support, e);
-            gx(GcRootGet((h*)support), e);
+            gx(GcRootGet((GcRoot*)support), e);
         }
     }
 
-    internal static c.LanguageSupport* LanguageSupportInit(c.LanguageSupport* support)
+    internal static CrtImplementationDetails.LanguageSupport* LanguageSupportInit(CrtImplementationDetails.LanguageSupport* support)
     {
-        GcRootInit((h*)support);
+        GcRootInit((GcRoot*)support);
         return support;
     }
 
-    internal static void LanguageSupportFree(c.LanguageSupport* support)
+    internal static void LanguageSupportFree(CrtImplementationDetails.LanguageSupport* support)
     {
-        GcRootFree((h*)support);
+        GcRootFree((GcRoot*)support);
     }
 
     /// <summary>
@@ -406,7 +406,7 @@ internal unsafe partial class Module1
     /// need this to have run, and the handle lives until GcRootFree zeroes the slot.
     /// </summary>
     [DebuggerStepThrough]
-    internal static h* GcRootInit(h* root)
+    internal static GcRoot* GcRootInit(GcRoot* root)
     {
         IntPtr handle = (IntPtr)GCHandle.Alloc(null);
         *(int*)root = (int)handle.ToPointer();
@@ -414,7 +414,7 @@ internal unsafe partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static void GcRootFree(h* root)
+    internal static void GcRootFree(GcRoot* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -423,7 +423,7 @@ internal unsafe partial class Module1
     }
 
     [DebuggerStepThrough]
-    internal static h* GcRootAssign(h* root, string text)
+    internal static GcRoot* GcRootAssign(GcRoot* root, string text)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -431,7 +431,7 @@ internal unsafe partial class Module1
         return root;
     }
 
-    internal static string GcRootGet(h* root)
+    internal static string GcRootGet(GcRoot* root)
     {
         IntPtr pointer = new IntPtr(*(int*)root);
         GCHandle handle = (GCHandle)pointer;
@@ -588,7 +588,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static System.ModuleHandle get_Module()
     {
-        return typeof(c.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
 
     /// <summary>
@@ -1204,7 +1204,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((au*)(*(int*)((byte*)graph + 12)));
+                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1219,7 +1219,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((au*)(*(int*)((byte*)graph + 12)));
+                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1233,7 +1233,7 @@ internal unsafe partial class Module1
         if (remaining == 0f)
         {
             *(int*)((byte*)node + 8) = 2;
-            orphan = gv((au*)(*(int*)((byte*)graph + 12)));
+            orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
             *(int*)orphan = (int)node;
             *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
             *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1252,7 +1252,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((au*)(*(int*)((byte*)graph + 12)));
+                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1267,7 +1267,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((au*)(*(int*)((byte*)graph + 12)));
+                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1283,7 +1283,7 @@ internal unsafe partial class Module1
         if (remaining == 0f)
         {
             *(int*)((byte*)node + 8) = 2;
-            orphan = gv((au*)(*(int*)((byte*)graph + 12)));
+            orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
             *(int*)orphan = (int)node;
             *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
             *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1308,7 +1308,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Item size goes at +0 and the error callback at +12. The lists at +4 and +8 start empty.
     /// </summary>
-    internal static au* BlockInit(au* block, int size, delegate*<sbyte*, void> err_function)
+    internal static Block* BlockInit(Block* block, int size, delegate*<sbyte*, void> err_function)
     {
         *(int*)((byte*)block + 4) = 0;
         *(int*)((byte*)block + 8) = 0;
@@ -1320,7 +1320,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Pushes the item onto the free list at +8, reusing the item's first word as the link.
     /// </summary>
-    internal static void BlockFreeItem(au* block, Graph.nodeptr_st* item)
+    internal static void BlockFreeItem(Block* block, Graph.nodeptr_st* item)
     {
         *(int*)item = *(int*)((byte*)block + 8);
         *(int*)((byte*)block + 8) = (int)item;

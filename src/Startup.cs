@@ -11,7 +11,7 @@ internal unsafe partial class Module1
     [STAThread]
     internal static int Main(string[] args)
     {
-        c.LanguageSupport support;
+        CrtImplementationDetails.LanguageSupport support;
         LanguageSupportInit(&support);
         Initialize(&support);
         LanguageSupportFree(&support);
@@ -23,7 +23,7 @@ internal unsafe partial class Module1
     /// inside the module's activation context; the exit list is made in the per-appdomain step.
     /// </summary>
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
-    internal static void dv(c.LanguageSupport* support)
+    internal static void dv(CrtImplementationDetails.LanguageSupport* support)
     {
         ResetDomainInitialized();
         ResetDomainUninitialized();
@@ -33,12 +33,12 @@ internal unsafe partial class Module1
         ResetPerAppDomainProgress();
         ResetVtablesProgress();
 
-        vtablesProgress = c.Progress.State.Started;
-        vtablesProgress = c.Progress.State.Finished;
+        vtablesProgress = CrtImplementationDetails.Progress.State.Started;
+        vtablesProgress = CrtImplementationDetails.Progress.State.Finished;
 
         isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
 
-        c.ActivationContext context;
+        CrtImplementationDetails.ActivationContext context;
         ActivationContextInit(&context);
         // The module's own manifest: ACTCTX_FLAG_RESOURCE_NAME_VALID | ACTCTX_FLAG_HMODULE_VALID,
         // resource 2.
@@ -51,25 +51,25 @@ internal unsafe partial class Module1
         try
         {
             ActivationContextEnter(&context);
-            nativeProgress = c.Progress.State.Started;
+            nativeProgress = CrtImplementationDetails.Progress.State.Started;
             foreach (Action initializer in new Action[] { InitInfinity, InitMaxValue, InitClock, InitExp, InitDBL_MAX })
             {
                 ((delegate*<void>)__onexit_ptr_from_table((delegate*<void*>)(void*)initializer.Method.MetadataToken))();
             }
-            nativeProgress = c.Progress.State.Finished;
+            nativeProgress = CrtImplementationDetails.Progress.State.Finished;
         }
         finally
         {
             ActivationContextRelease(&context);
-            GcRootFree((h*)((byte*)&context + 8));
+            GcRootFree((GcRoot*)((byte*)&context + 8));
         }
 
-        perProcessProgress = c.Progress.State.Started;
-        perProcessProgress = c.Progress.State.Finished;
+        perProcessProgress = CrtImplementationDetails.Progress.State.Started;
+        perProcessProgress = CrtImplementationDetails.Progress.State.Finished;
 
-        perAppDomainProgress = c.Progress.State.Started;
+        perAppDomainProgress = CrtImplementationDetails.Progress.State.Started;
         _initatexit_app_domain();
-        perAppDomainProgress = c.Progress.State.Finished;
+        perAppDomainProgress = CrtImplementationDetails.Progress.State.Finished;
 
         domainInitialized = 1;
         RegisterUnloadHandler(support);

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 // The native types of Module1. Each is an opaque block of the native size, read and written through
 // raw offsets as Module1 does; a pointer stored inside one is a 4-byte word.
 
-namespace c
+namespace CrtImplementationDetails
 {
     internal static class Progress
     {
@@ -39,38 +39,19 @@ namespace c
     }
 }
 
-namespace a
-{
-    /// <summary>
-    /// The RTTI base class array.
-    /// </summary>
-    [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct m
-    {
-    }
-}
-
 /// <summary>
 /// A GC root: a 4-byte slot that holds a GCHandle.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct h
+internal struct GcRoot
 {
 }
 
 /// <summary>
-/// The RTTI type descriptor of type_info.
+/// An RTTI type descriptor.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 24)]
-internal struct l
-{
-}
-
-/// <summary>
-/// A second RTTI type descriptor.
-/// </summary>
-[StructLayout(LayoutKind.Sequential, Size = 24)]
-internal struct n
+internal struct TypeDescriptor
 {
 }
 
@@ -81,6 +62,11 @@ internal struct _s__RTTICompleteObjectLocator
 
 [StructLayout(LayoutKind.Sequential, Size = 16)]
 internal struct _s__RTTIClassHierarchyDescriptor
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal struct _s__RTTIBaseClassArray
 {
 }
 
@@ -188,7 +174,7 @@ internal struct Graph
 /// A pool of items: item size +0, first block +4, free list +8, error callback +12.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 16)]
-internal struct au
+internal struct Block
 {
 }
 

@@ -11,7 +11,7 @@ public unsafe class RuntimeTests
     /// </summary>
     internal static void Start()
     {
-        c.LanguageSupport support;
+        CrtImplementationDetails.LanguageSupport support;
         Module1.LanguageSupportInit(&support);
         Module1.Initialize(&support);
         Module1.LanguageSupportFree(&support);
@@ -50,10 +50,10 @@ public unsafe class RuntimeTests
             Assert.True(double.IsPositiveInfinity(Module1.maxValue));
             Assert.True(double.IsPositiveInfinity(Module1.expInfinity));
             Assert.True(double.IsPositiveInfinity(Module1.expMaxValue));
-            Assert.Equal(c.Progress.State.Finished, Module1.vtablesProgress);
-            Assert.Equal(c.Progress.State.Finished, Module1.nativeProgress);
-            Assert.Equal(c.Progress.State.Finished, Module1.perProcessProgress);
-            Assert.Equal(c.Progress.State.Finished, Module1.perAppDomainProgress);
+            Assert.Equal(CrtImplementationDetails.Progress.State.Finished, Module1.vtablesProgress);
+            Assert.Equal(CrtImplementationDetails.Progress.State.Finished, Module1.nativeProgress);
+            Assert.Equal(CrtImplementationDetails.Progress.State.Finished, Module1.perProcessProgress);
+            Assert.Equal(CrtImplementationDetails.Progress.State.Finished, Module1.perAppDomainProgress);
             Assert.Equal(1, Module1.domainInitialized);
             Assert.Equal(1, ExitListLength());
         }
