@@ -155,7 +155,7 @@ internal unsafe partial class Module1
     internal static void set_orphan(Graph* graph_st, Graph.node_st* node)
     {
         *(int*)((byte*)node + 8) = 2;
-        Graph.nodeptr_st* orphan = gv((Block*)(*(int*)((byte*)graph_st + 12)));
+        Graph.nodeptr_st* orphan = BlockNewItem((Block*)(*(int*)((byte*)graph_st + 12)));
         *(int*)orphan = (int)node;
         *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph_st + 48);
         *(int*)((byte*)graph_st + 48) = (int)orphan;
@@ -373,7 +373,7 @@ internal unsafe partial class Module1
     /// Takes an item from the pool's free list, first adding a block of 128 items with @new when
     /// the list is empty. A block holds the next block at +0 and its items from +4.
     /// </summary>
-    internal static Graph.nodeptr_st* gv(Block* block)
+    internal static Graph.nodeptr_st* BlockNewItem(Block* block)
     {
         if (*(int*)((byte*)block + 8) == 0)
         {
@@ -394,7 +394,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Frees what the graph holds: the node blocks, the edge blocks and the arcs.
     /// </summary>
-    internal static void fr(Graph* graph_st)
+    internal static void free_graph_storage(Graph* graph_st)
     {
         ChainDelete(*(int*)graph_st);
         ChainDelete(*(int*)((byte*)graph_st + 4));

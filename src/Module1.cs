@@ -114,23 +114,23 @@ internal unsafe partial class Module1
 
     [SuppressUnmanagedCodeSecurity,
     DllImport("msvcm80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true, EntryPoint = "?ThrowModuleLoadException@<CrtImplementationDetails>@@YAXP$AAVString@System@@P$AAVException@3@@Z")]
-    public static extern void gx(string p0, System.Exception p1);
+    public static extern void ThrowModuleLoadException(string p0, System.Exception p1);
 
     [SuppressUnmanagedCodeSecurity,
     DllImport("msvcm80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true, EntryPoint = "?ThrowModuleLoadException@<CrtImplementationDetails>@@YAXP$AAVString@System@@@Z")]
-    public static extern void gx(string p0);
+    public static extern void ThrowModuleLoadException(string p0);
 
     [SuppressUnmanagedCodeSecurity,
     DllImport("msvcm80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true, EntryPoint = "?DoDllLanguageSupportValidation@<CrtImplementationDetails>@@YAXXZ")]
-    public static extern void gy();
+    public static extern void DoDllLanguageSupportValidation();
 
     [SuppressUnmanagedCodeSecurity,
     DllImport("msvcm80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true, EntryPoint = "?ThrowNestedModuleLoadException@<CrtImplementationDetails>@@YAXP$AAVException@System@@0@Z")]
-    public static extern void gz(System.Exception p0, System.Exception p1);
+    public static extern void ThrowNestedModuleLoadException(System.Exception p0, System.Exception p1);
 
     [SuppressUnmanagedCodeSecurity,
     DllImport("msvcm80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true, EntryPoint = "?RegisterModuleUninitializer@<CrtImplementationDetails>@@YAXP$AAVEventHandler@System@@@Z")]
-    public static extern void ha(System.EventHandler p0);
+    public static extern void RegisterModuleUninitializer(System.EventHandler p0);
 
     [SuppressUnmanagedCodeSecurity,
     DllImport("MSVCR80.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true, EntryPoint = "__AdjustPointer")]
@@ -313,7 +313,7 @@ internal unsafe partial class Module1
                 {
                     GcRoot* message = (GcRoot*)((byte*)context + 8);
                     GcRootAssign(message, "The C++ module failed to Deactivate WinSXS Activation Context.\n");
-                    gx(GcRootGet(message));
+                    ThrowModuleLoadException(GcRootGet(message));
                 }
             }
         }
@@ -335,7 +335,7 @@ internal unsafe partial class Module1
     internal static void RegisterUnloadHandler(CrtImplementationDetails.LanguageSupport* support)
     {
         GcRootAssign((GcRoot*)support, "The C++ module failed to load during registration for the unload events.\n");
-        ha(new EventHandler(DomainUnload));
+        RegisterModuleUninitializer(new EventHandler(DomainUnload));
     }
 
     internal static void ExitCallback()
@@ -368,7 +368,7 @@ internal unsafe partial class Module1
         {
             // If the cleanup itself throws, both the original and the new exception are passed on
             // together.
-            gz(innerException, e);
+            ThrowNestedModuleLoadException(innerException, e);
         }
     }
 
@@ -381,12 +381,12 @@ internal unsafe partial class Module1
         try
         {
             GcRootAssign((GcRoot*)support, "The C++ module failed to load.\n");
-            dv(support);
+            InitializeModule(support);
         }
         catch (Exception e)
         {
             Cleanup(support, e);
-            gx(GcRootGet((GcRoot*)support), e);
+            ThrowModuleLoadException(GcRootGet((GcRoot*)support), e);
         }
     }
 
@@ -463,13 +463,13 @@ internal unsafe partial class Module1
     internal static void InitTRef(Object value)
     {
         processLockHandle = (void*)0;
-        ei(value);
+        SetLockObject(value);
     }
 
     [DebuggerStepThrough]
     internal static Boolean LockExists()
     {
-        return ej() != null;
+        return GetLockObject() != null;
     }
 
     /// <summary>
@@ -485,7 +485,7 @@ internal unsafe partial class Module1
         {
             Object value = new Object();
             processLockHandle = (void*)0;
-            ei(value);
+            SetLockObject(value);
             processLockCount = 0;
         }
         processLockCount = processLockCount + 1;
@@ -498,20 +498,20 @@ internal unsafe partial class Module1
         bool flag = processLockCount == 0;
         if (flag)
         {
-            ek();
+            FreeLockObject();
         }
     }
 
     [DebuggerStepThrough]
     internal static void LockGet()
     {
-        System.Threading.Monitor.Enter(ej());
+        System.Threading.Monitor.Enter(GetLockObject());
     }
 
     [DebuggerStepThrough]
     internal static void LockPut()
     {
-        System.Threading.Monitor.Exit(ej());
+        System.Threading.Monitor.Exit(GetLockObject());
     }
 
     /// <summary>
@@ -559,7 +559,7 @@ internal unsafe partial class Module1
         bool flag = processLockCount == 0;
         if (flag)
         {
-            ek();
+            FreeLockObject();
         }
     }
 
@@ -1024,7 +1024,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void* free_graph(Graph* graph_st, uint free_primal)
     {
-        fr(graph_st);
+        free_graph_storage(graph_st);
         bool flag = (free_primal & 1u) != 0u;
         if (flag)
         {
@@ -1038,7 +1038,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void* OurImageDelete(OurImage* @this, uint flags)
     {
-        ga(@this);
+        OurImageFreeBuffers(@this);
         bool flag = (flags & 1u) != 0u;
         if (flag)
         {
@@ -1204,7 +1204,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
+                    orphan = BlockNewItem((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1219,7 +1219,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
+                    orphan = BlockNewItem((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1233,7 +1233,7 @@ internal unsafe partial class Module1
         if (remaining == 0f)
         {
             *(int*)((byte*)node + 8) = 2;
-            orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
+            orphan = BlockNewItem((Block*)(*(int*)((byte*)graph + 12)));
             *(int*)orphan = (int)node;
             *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
             *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1252,7 +1252,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
+                    orphan = BlockNewItem((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1267,7 +1267,7 @@ internal unsafe partial class Module1
                 if (remaining == 0f)
                 {
                     *(int*)((byte*)node + 8) = 2;
-                    orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
+                    orphan = BlockNewItem((Block*)(*(int*)((byte*)graph + 12)));
                     *(int*)orphan = (int)node;
                     *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
                     *(int*)((byte*)graph + 48) = (int)orphan;
@@ -1283,7 +1283,7 @@ internal unsafe partial class Module1
         if (remaining == 0f)
         {
             *(int*)((byte*)node + 8) = 2;
-            orphan = gv((Block*)(*(int*)((byte*)graph + 12)));
+            orphan = BlockNewItem((Block*)(*(int*)((byte*)graph + 12)));
             *(int*)orphan = (int)node;
             *(int*)((byte*)orphan + 4) = *(int*)((byte*)graph + 48);
             *(int*)((byte*)graph + 48) = (int)orphan;

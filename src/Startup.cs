@@ -23,7 +23,7 @@ internal unsafe partial class Module1
     /// inside the module's activation context; the exit list is made in the per-appdomain step.
     /// </summary>
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
-    internal static void dv(CrtImplementationDetails.LanguageSupport* support)
+    internal static void InitializeModule(CrtImplementationDetails.LanguageSupport* support)
     {
         ResetDomainInitialized();
         ResetDomainUninitialized();
@@ -78,7 +78,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Stores a GCHandle of the process lock's object in processLockHandle.
     /// </summary>
-    internal static void ei(Object value)
+    internal static void SetLockObject(Object value)
     {
         processLockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
@@ -86,7 +86,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The process lock's object, or null when there is none.
     /// </summary>
-    internal static Object ej()
+    internal static Object GetLockObject()
     {
         if (processLockHandle == null)
         {
@@ -95,7 +95,7 @@ internal unsafe partial class Module1
         return GCHandle.FromIntPtr(new IntPtr(processLockHandle)).Target;
     }
 
-    internal static void ek()
+    internal static void FreeLockObject()
     {
         GCHandle.FromIntPtr(new IntPtr(processLockHandle)).Free();
         processLockHandle = null;
