@@ -453,8 +453,7 @@ internal unsafe partial class Module1
     {
         if (processLockHandle != null)
         {
-            System.IntPtr intPtr = new IntPtr(processLockHandle);
-            return (ValueType)GCHandle.FromIntPtr(intPtr);
+            return GCHandle.FromIntPtr(new IntPtr(processLockHandle));
         }
         return null;
     }
@@ -480,8 +479,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void InitProcessLock()
     {
-        bool flag = !LockExists();
-        if (flag)
+        if (!LockExists())
         {
             Object value = new Object();
             processLockHandle = (void*)0;
@@ -495,8 +493,7 @@ internal unsafe partial class Module1
     internal static void ShutdownProcessLock()
     {
         processLockCount = processLockCount - 1;
-        bool flag = processLockCount == 0;
-        if (flag)
+        if (processLockCount == 0)
         {
             FreeLockObject();
         }
@@ -522,8 +519,7 @@ internal unsafe partial class Module1
     internal static Boolean GetProcessLock()
     {
         bool result = false;
-        bool flag = LockExists();
-        if (flag)
+        if (LockExists())
         {
             LockGet();
             result = true;
@@ -535,8 +531,7 @@ internal unsafe partial class Module1
     internal static Boolean PutProcessLock()
     {
         bool result = false;
-        bool flag = LockExists();
-        if (flag)
+        if (LockExists())
         {
             LockPut();
             result = true;
@@ -548,16 +543,14 @@ internal unsafe partial class Module1
     internal static Boolean TryProcessLock()
     {
         InitProcessLock();
-        bool result = LockExists();
-        return result;
+        return LockExists();
     }
 
     [DebuggerStepThrough]
     internal static void DoneProcessLock()
     {
         processLockCount = processLockCount - 1;
-        bool flag = processLockCount == 0;
-        if (flag)
+        if (processLockCount == 0)
         {
             FreeLockObject();
         }
@@ -571,11 +564,9 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static Int32 _initatexit_app_domain()
     {
-        bool flag = TryProcessLock() == true;
-        if (flag)
+        if (TryProcessLock())
         {
-            System.IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(void*));
-            __onexitbegin_app_domain = (void**)_encode_pointer(intPtr.ToPointer());
+            __onexitbegin_app_domain = (void**)_encode_pointer(Marshal.AllocHGlobal(32 * sizeof(void*)).ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
             // __clean_type_info_names is registered first, so the cached type names are freed when
@@ -644,7 +635,7 @@ internal unsafe partial class Module1
         // This undoes the increment made in ___CxxDetectRethrow. It is clamped at zero, so an
         // unpaired call cannot drive the counter negative.
         int* processingThrow = (int*)((byte*)_getptd() + 144);
-        *processingThrow = *processingThrow + -1;
+        *processingThrow = *processingThrow - 1;
         if (*(int*)((byte*)_getptd() + 144) < 0)
         {
             *(int*)((byte*)_getptd() + 144) = 0;
@@ -690,8 +681,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void _invoke_watson_if_error(Int32 _ExpressionError, char* _Expression, char* _Function, char* _File, UInt32 _Line, UInt32 _Reserved)
     {
-        bool flag = _ExpressionError != 0;
-        if (flag)
+        if (_ExpressionError != 0)
         {
             _invoke_watson(_Expression, _Function, _File, _Line, _Reserved);
         }
@@ -708,33 +698,13 @@ internal unsafe partial class Module1
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
     internal static Boolean TypeInfoEquals(type_info* @this, type_info* rhs)
     {
-        bool result;
-        bool flag = strcmp((sbyte*)rhs + 9, (sbyte*)@this + 9) == 0;
-        if (flag)
-        {
-            result = true;
-        }
-        else
-        {
-            result = false;
-        }
-        return result;
+        return strcmp((sbyte*)rhs + 9, (sbyte*)@this + 9) == 0;
     }
 
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
     internal static Boolean TypeInfoNotEquals(type_info* @this, type_info* rhs)
     {
-        bool result;
-        bool flag = strcmp((sbyte*)rhs + 9, (sbyte*)@this + 9) == 0;
-        if (flag)
-        {
-            result = false;
-        }
-        else
-        {
-            result = true;
-        }
-        return result;
+        return strcmp((sbyte*)rhs + 9, (sbyte*)@this + 9) != 0;
     }
 
     /// <summary>
@@ -744,17 +714,7 @@ internal unsafe partial class Module1
     [SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
     internal static Int32 TypeInfoBefore(type_info* @this, type_info* rhs)
     {
-        bool flag = strcmp((sbyte*)rhs + 9, (sbyte*)@this + 9) > 0;
-        int result;
-        if (flag)
-        {
-            result = 1;
-        }
-        else
-        {
-            result = 0;
-        }
-        return result;
+        return strcmp((sbyte*)rhs + 9, (sbyte*)@this + 9) > 0 ? 1 : 0;
     }
 
     internal static sbyte* TypeInfoRawName(type_info* @this)
@@ -768,44 +728,43 @@ internal unsafe partial class Module1
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success),
     SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
-    internal static sbyte* TypeInfoNameInternal(type_info* __unnamed000, __type_info_node* __ptype_info_node)
+    internal static sbyte* TypeInfoNameInternal(type_info* @this, __type_info_node* __ptype_info_node)
     {
-        bool flag = *(int*)((byte*)__unnamed000 + 4) == 0;
-        if (flag)
+        if (*(int*)((byte*)@this + 4) == 0)
         {
-            sbyte* ptr = (sbyte*)__unDNameHelper(null, (sbyte*)__unnamed000 + 9, 0, 0);
-            if (ptr == null)
+            sbyte* undecorated = (sbyte*)__unDNameHelper(null, (sbyte*)@this + 9, 0, 0);
+            if (undecorated == null)
             {
                 return null;
             }
-            uint num = strlen(ptr);
+            uint last = strlen(undecorated);
             bool found = false;
-            // Trims trailing spaces in place, leaving num at the index of the last kept character.
-            // For example, "int  " leaves num at 2, so the copy needs num + 2 = 4 bytes including
+            // Trims trailing spaces in place, leaving last at the index of the last kept character.
+            // For example, "int  " leaves last at 2, so the copy needs last + 2 = 4 bytes including
             // the terminator.
-            while (num > 0u)
+            while (last > 0u)
             {
-                num -= 1u;
-                if (ptr[num] != 32)
+                last -= 1u;
+                if (undecorated[last] != 32)
                 {
                     found = true;
                     break;
                 }
-                ptr[num] = 0;
+                undecorated[last] = 0;
             }
             if (!found)
             {
-                num -= 1u;
+                last -= 1u;
             }
-            __type_info_node* ptr2 = null;
-            void* ptr3 = null;
-            bool flag5 = false;
+            __type_info_node* node = null;
+            void* name = null;
+            bool locked = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
                 RuntimeHelpers.PrepareConstrainedRegions();
                 // The lock is taken inside an empty try's finally block so that a thread abort
-                // cannot land between acquiring it and setting flag5. Thread affinity is held
+                // cannot land between acquiring it and setting locked. Thread affinity is held
                 // because the native lock belongs to the OS thread.
                 try
                 {
@@ -814,58 +773,54 @@ internal unsafe partial class Module1
                 {
                     Thread.BeginThreadAffinity();
                     _lock(14);
-                    flag5 = true;
+                    locked = true;
                 }
-                bool flag6 = *(int*)((byte*)__unnamed000 + 4) == 0;
-                if (flag6)
+                if (*(int*)((byte*)@this + 4) == 0)
                 {
-                    ptr2 = (__type_info_node*)malloc(8u);
-                    bool flag7 = ptr2 != null;
-                    if (flag7)
+                    node = (__type_info_node*)malloc((uint)sizeof(__type_info_node));
+                    if (node != null)
                     {
-                        ptr3 = malloc(num + 2u);
-                        *(int*)((byte*)__unnamed000 + 4) = (int)ptr3;
-                        bool flag8 = ptr3 != null;
-                        if (flag8)
+                        name = malloc(last + 2u);
+                        *(int*)((byte*)@this + 4) = (int)name;
+                        if (name != null)
                         {
-                            bool flag9 = strcpy_s((sbyte*)ptr3, num + 2u, ptr) != 0;
-                            if (flag9)
+                            if (strcpy_s((sbyte*)name, last + 2u, undecorated) != 0)
                             {
                                 _invoke_watson(null, null, null, 0u, 0u);
                             }
-                            *(int*)ptr2 = *(int*)((byte*)__unnamed000 + 4);
-                            *(int*)((byte*)ptr2 + 4) = *(int*)((byte*)__ptype_info_node + 4);
-                            *(int*)((byte*)__ptype_info_node + 4) = (int)ptr2;
+                            *(int*)node = *(int*)((byte*)@this + 4);
+                            *(int*)((byte*)node + 4) = *(int*)((byte*)__ptype_info_node + 4);
+                            *(int*)((byte*)__ptype_info_node + 4) = (int)node;
                         }
                         else
                         {
-                            free((void*)ptr2);
+                            free(node);
                         }
                     }
                 }
-                free(ptr);
+                free(undecorated);
             }
             finally
             {
-                if (flag5)
+                if (locked)
                 {
                     _unlock(14);
                     Thread.EndThreadAffinity();
                 }
             }
         }
-        return (sbyte*)(*(int*)((byte*)__unnamed000 + 4));
+        return (sbyte*)(*(int*)((byte*)@this + 4));
     }
 
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success),
     SecurityPermission(SecurityAction.Assert, UnmanagedCode = true)]
     internal static void __clean_type_info_names_internal(__type_info_node* p_type_info_root_node)
     {
-        __type_info_node* ptr;
-        __type_info_node* ptr3;
-        bool flag;
+        __type_info_node* node;
+        __type_info_node* next;
+        bool locked;
 
-        flag = false;
+        locked = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -877,22 +832,22 @@ internal unsafe partial class Module1
             {
                 Thread.BeginThreadAffinity();
                 _lock(14);
-                flag = true;
+                locked = true;
             }
-            ptr = (__type_info_node*)(*(int*)((byte*)p_type_info_root_node + 4));
-            ptr3 = null;
-            while (ptr != null)
+            node = (__type_info_node*)(*(int*)((byte*)p_type_info_root_node + 4));
+            next = null;
+            while (node != null)
             {
                 // The next link is read before the node is freed.
-                ptr3 = (__type_info_node*)(*(int*)((byte*)ptr + 4));
-                free((void*)(*(int*)ptr));
-                free((void*)ptr);
-                ptr = ptr3;
+                next = (__type_info_node*)(*(int*)((byte*)node + 4));
+                free((void*)(*(int*)node));
+                free(node);
+                node = next;
             }
         }
         finally
         {
-            if (flag)
+            if (locked)
             {
                 _unlock(14);
                 Thread.EndThreadAffinity();
@@ -906,12 +861,11 @@ internal unsafe partial class Module1
     /// </summary>
     internal static Graph* GraphInit(Graph* @this, delegate*<sbyte*, void> err_function)
     {
-        Graph* ptr = @this;
-        *(int*)((byte*)ptr + 16) = (int)(void*)err_function;
-        *(int*)ptr = 0;
-        *(int*)((byte*)ptr + 4) = 0;
-        *(int*)((byte*)ptr + 8) = 0;
-        *(double*)((byte*)ptr + 24) = 0;
+        *(int*)((byte*)@this + 16) = (int)(void*)err_function;
+        *(int*)@this = 0;
+        *(int*)((byte*)@this + 4) = 0;
+        *(int*)((byte*)@this + 8) = 0;
+        *(double*)((byte*)@this + 24) = 0;
         return @this;
     }
 
@@ -922,17 +876,16 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void add_cut_constant(Graph* graph_st, void* node, float cap_source, float cap_sink)
     {
-        float num2;
-        bool flag = cap_source < cap_sink;
-        if (flag)
+        float common;
+        if (cap_source < cap_sink)
         {
-            num2 = cap_source;
+            common = cap_source;
         }
         else
         {
-            num2 = cap_sink;
+            common = cap_sink;
         }
-        *(double*)((byte*)graph_st + 24) = num2 + *(double*)((byte*)graph_st + 24);
+        *(double*)((byte*)graph_st + 24) = common + *(double*)((byte*)graph_st + 24);
         *(float*)((byte*)node + 28) = cap_source - cap_sink;
     }
 
@@ -941,27 +894,25 @@ internal unsafe partial class Module1
         // Folds the stored residual into the new pair first: a positive value raises cap_source
         // and a non-positive one raises cap_sink by its magnitude. For example, stored +2 with new
         // values 1 and 4 becomes 3 and 4, which adds 3 to the flow and stores -1.
-        float num = *(float*)((byte*)node + 28);
-        bool flag = num > 0f;
-        if (flag)
+        float stored = *(float*)((byte*)node + 28);
+        if (stored > 0f)
         {
-            cap_source = num + cap_source;
+            cap_source = stored + cap_source;
         }
         else
         {
-            cap_sink = cap_sink - num;
+            cap_sink = cap_sink - stored;
         }
-        float num2;
-        bool flag3 = cap_source < cap_sink;
-        if (flag3)
+        float common;
+        if (cap_source < cap_sink)
         {
-            num2 = cap_source;
+            common = cap_source;
         }
         else
         {
-            num2 = cap_sink;
+            common = cap_sink;
         }
-        *(double*)((byte*)graph_st + 24) = num2 + *(double*)((byte*)graph_st + 24);
+        *(double*)((byte*)graph_st + 24) = common + *(double*)((byte*)graph_st + 24);
         *(float*)((byte*)node + 28) = cap_source - cap_sink;
     }
 
@@ -994,11 +945,10 @@ internal unsafe partial class Module1
 
     internal static OurImage* OurImageInit(OurImage* @this)
     {
-        OurImage* ptr = @this;
-        *(int*)ptr = 0;
-        *(int*)((byte*)ptr + 4) = 0;
-        *(int*)((byte*)ptr + 8) = 0;
-        *(int*)((byte*)ptr + 12) = 0;
+        *(int*)@this = 0;
+        *(int*)((byte*)@this + 4) = 0;
+        *(int*)((byte*)@this + 8) = 0;
+        *(int*)((byte*)@this + 12) = 0;
         return @this;
     }
 
@@ -1008,14 +958,11 @@ internal unsafe partial class Module1
     /// </summary>
     internal static Single fast_d_rgb_lower(byte* c1, byte* c2)
     {
-        float diff0 = (float)((float)(c1[0] - c2[0]) / 255d);
-        byte bRCast = c2[2];
-        float diff1 = (float)((float)(c1[1] - c2[1]) / 255d);
-        float diff2 = (float)((float)(c1[2] - bRCast) / 255d);
-        double square1 = diff1;
-        double square0 = diff0;
-        double square2 = diff2;
-        return (float)(square0 * square0 + square1 * square1 + square2 * square2);
+        // Each difference is rounded to float, then squared and summed in double.
+        double diff0 = (float)((c1[0] - c2[0]) / 255d);
+        double diff1 = (float)((c1[1] - c2[1]) / 255d);
+        double diff2 = (float)((c1[2] - c2[2]) / 255d);
+        return (float)(diff0 * diff0 + diff1 * diff1 + diff2 * diff2);
     }
 
     /// <summary>
@@ -1025,12 +972,11 @@ internal unsafe partial class Module1
     internal static void* free_graph(Graph* graph_st, uint free_primal)
     {
         free_graph_storage(graph_st);
-        bool flag = (free_primal & 1u) != 0u;
-        if (flag)
+        if ((free_primal & 1u) != 0u)
         {
-            delete((void*)graph_st);
+            delete(graph_st);
         }
-        return (void*)graph_st;
+        return graph_st;
     }
 
     /// <summary>
@@ -1039,12 +985,11 @@ internal unsafe partial class Module1
     internal static void* OurImageDelete(OurImage* @this, uint flags)
     {
         OurImageFreeBuffers(@this);
-        bool flag = (flags & 1u) != 0u;
-        if (flag)
+        if ((flags & 1u) != 0u)
         {
-            delete((void*)@this);
+            delete(@this);
         }
-        return (void*)@this;
+        return @this;
     }
 
     /// <summary>
@@ -1067,42 +1012,40 @@ internal unsafe partial class Module1
     /// </summary>
     internal static Graph.node_st* next_node(Graph* graph_st)
     {
-        Graph* ptr = graph_st;
-        Graph.node_st* ptr2;
+        Graph.node_st* node;
         while (true)
         {
-            ptr2 = (Graph.node_st*)(*(int*)((byte*)ptr + 32));
-            bool flag2 = ptr2 == null;
-            if (flag2)
+            node = (Graph.node_st*)(*(int*)((byte*)graph_st + 32));
+            if (node == null)
             {
-                ptr2 = (Graph.node_st*)(*(int*)((byte*)ptr + 36));
-                *(int*)((byte*)ptr + 32) = (int)ptr2;
-                *(int*)((byte*)ptr + 40) = *(int*)((byte*)ptr + 44);
-                *(int*)((byte*)ptr + 36) = 0;
-                *(int*)((byte*)ptr + 44) = 0;
-                if (ptr2 == null)
+                node = (Graph.node_st*)(*(int*)((byte*)graph_st + 36));
+                *(int*)((byte*)graph_st + 32) = (int)node;
+                *(int*)((byte*)graph_st + 40) = *(int*)((byte*)graph_st + 44);
+                *(int*)((byte*)graph_st + 36) = 0;
+                *(int*)((byte*)graph_st + 44) = 0;
+                if (node == null)
                 {
                     return null;
                 }
             }
-            int num = *(int*)((byte*)ptr2 + 12);
+            int next = *(int*)((byte*)node + 12);
             // The last node in a queue points to itself, so a self-link empties the queue instead
             // of advancing it.
-            if (num == (int)ptr2)
+            if (next == (int)node)
             {
-                *(int*)((byte*)ptr + 40) = 0;
-                *(int*)((byte*)ptr + 32) = 0;
+                *(int*)((byte*)graph_st + 40) = 0;
+                *(int*)((byte*)graph_st + 32) = 0;
             }
             else
             {
-                *(int*)((byte*)ptr + 32) = num;
+                *(int*)((byte*)graph_st + 32) = next;
             }
-            *(int*)((byte*)ptr2 + 12) = 0;
+            *(int*)((byte*)node + 12) = 0;
             // Each popped node has its link zeroed, which marks it as out of any queue. Nodes
             // whose parent word is 0 are skipped and the loop continues.
-            if (*(int*)((byte*)ptr2 + 8) != 0)
+            if (*(int*)((byte*)node + 8) != 0)
             {
-                return ptr2;
+                return node;
             }
         }
     }
