@@ -55,7 +55,7 @@ namespace ImageSeg
             {
                 Module1.OurImageDelete(image, 1);
             }
-            image = Module1.OurImageInit((OurImage*)Module1.@new(16));
+            image = Module1.OurImageInit((OurImage*)Module1.@new((uint)sizeof(OurImage)));
             int width = bitmap.Width;
             int height = bitmap.Height;
             byte* pixels = (byte*)Module1.@new((uint)(width * height * 3));
@@ -174,7 +174,7 @@ namespace ImageSeg
                 return "Mark the background with the right mouse button first.";
             }
 
-            Graph* graph = Module1.GraphInit((Graph*)Module1.@new(64), null);
+            Graph* graph = Module1.GraphInit((Graph*)Module1.@new((uint)sizeof(Graph)), null);
             Graph.node_st*[] nodes = new Graph.node_st*[width * height];
             for (int p = 0; p < width * height; p++)
             {

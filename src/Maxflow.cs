@@ -39,7 +39,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static Graph.node_st* add_node(Graph* graph_st)
     {
-        int* node = (int*)ChainNew((int*)graph_st, 32);
+        int* node = (int*)ChainNew((int*)graph_st, sizeof(Graph.node_st));
         for (int k = 0; k < 8; k++)
         {
             node[k] = 0;
@@ -94,7 +94,7 @@ internal unsafe partial class Module1
         {
             for (int k = 0; k < *(int*)(block + 4); k++)
             {
-                byte* node = block + 8 + k * 32;
+                byte* node = block + 8 + k * sizeof(Graph.node_st);
                 *(int*)node = (int)arc;
                 arc += *(int*)(node + 16) * 12;
                 *(int*)arc = 0;
@@ -281,8 +281,8 @@ internal unsafe partial class Module1
         {
             prepare_graph(graph_st);
         }
-        Block* pool = (Block*)@new(16u);
-        BlockInit(pool, 8, (delegate*<sbyte*, void>)(void*)(*(int*)((byte*)graph_st + 16)));
+        Block* pool = (Block*)@new((uint)sizeof(Block));
+        BlockInit(pool, sizeof(Graph.nodeptr_st), (delegate*<sbyte*, void>)(void*)(*(int*)((byte*)graph_st + 16)));
         *(int*)((byte*)graph_st + 12) = (int)pool;
         for (int offset = 32; offset <= 56; offset += 4)
         {
@@ -292,7 +292,7 @@ internal unsafe partial class Module1
         {
             for (int k = 0; k < *(int*)(block + 4); k++)
             {
-                Graph.node_st* node = (Graph.node_st*)(block + 8 + k * 32);
+                Graph.node_st* node = (Graph.node_st*)(block + 8 + k * sizeof(Graph.node_st));
                 float terminal = *(float*)((byte*)node + 28);
                 *(int*)((byte*)node + 12) = 0;
                 *(int*)((byte*)node + 16) = 0;

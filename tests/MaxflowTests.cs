@@ -8,7 +8,7 @@ public unsafe class MaxflowTests
     /// </summary>
     static string Cut(float[][] terminals, float[][] arcs, out double flow)
     {
-        Graph* graph = Module1.GraphInit((Graph*)Module1.@new(64), null);
+        Graph* graph = Module1.GraphInit((Graph*)Module1.@new((uint)sizeof(Graph)), null);
         Graph.node_st** nodes = stackalloc Graph.node_st*[terminals.Length];
         for (int k = 0; k < terminals.Length; k++)
         {
@@ -44,7 +44,7 @@ public unsafe class MaxflowTests
 
         // Terminal capacities set twice: 5 and 3 give 3 to the flow, then 1 and 4 on top of the
         // stored +2 give 3 more, leaving the node tied to the sink.
-        Graph* graph = Module1.GraphInit((Graph*)Module1.@new(64), null);
+        Graph* graph = Module1.GraphInit((Graph*)Module1.@new((uint)sizeof(Graph)), null);
         Graph.node_st* node = Module1.add_node(graph);
         Module1.add_cut_constant(graph, node, 5, 3);
         Module1.add_edge_constant(graph, node, 1, 4);
