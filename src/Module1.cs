@@ -461,7 +461,7 @@ internal unsafe partial class Module1
     [DebuggerStepThrough]
     internal static void InitTRef(Object value)
     {
-        processLockHandle = (void*)0;
+        processLockHandle = null;
         SetLockObject(value);
     }
 
@@ -482,7 +482,7 @@ internal unsafe partial class Module1
         if (!LockExists())
         {
             Object value = new Object();
-            processLockHandle = (void*)0;
+            processLockHandle = null;
             SetLockObject(value);
             processLockCount = 0;
         }
