@@ -11,11 +11,19 @@ internal unsafe partial class Module1
     [STAThread]
     internal static int Main(string[] args)
     {
+        StartRuntime();
+        return main(args);
+    }
+
+    /// <summary>
+    /// The module's start-up: Initialize runs under a language-support root that lives for the call.
+    /// </summary>
+    internal static void StartRuntime()
+    {
         CrtImplementationDetails.LanguageSupport support;
         LanguageSupportInit(&support);
         Initialize(&support);
         LanguageSupportFree(&support);
-        return main(args);
     }
 
     /// <summary>

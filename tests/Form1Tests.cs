@@ -34,7 +34,7 @@ public unsafe class Form1Tests
     [Fact]
     public void SegmentCutsTheMarkedObjectOut()
     {
-        RuntimeTests.Start();
+        Module1.StartRuntime();
         try
         {
             using (ImageSeg.Form1 form = new ImageSeg.Form1())

@@ -6,17 +6,6 @@ using Xunit;
 
 public unsafe class RuntimeTests
 {
-    /// <summary>
-    /// The start-up of Main, without the window.
-    /// </summary>
-    internal static void Start()
-    {
-        CrtImplementationDetails.LanguageSupport support;
-        Module1.LanguageSupportInit(&support);
-        Module1.Initialize(&support);
-        Module1.LanguageSupportFree(&support);
-    }
-
     static long ExitListLength()
     {
         return (void**)Module1._decode_pointer(Module1.__onexitend_app_domain) - (void**)Module1._decode_pointer(Module1.__onexitbegin_app_domain);
@@ -43,7 +32,7 @@ public unsafe class RuntimeTests
     [Fact]
     public void StartUpRunsEveryStepOfInitialize()
     {
-        Start();
+        Module1.StartRuntime();
         try
         {
             Assert.True(double.IsPositiveInfinity(Module1.infinity));
@@ -66,7 +55,7 @@ public unsafe class RuntimeTests
     [Fact]
     public void UnloadRunsTheExitListOnceAndReleasesIt()
     {
-        Start();
+        Module1.StartRuntime();
         calls = 0;
         Assert.Equal(0, Module1.atexit(&Count));
         Module1.DomainUnload(null, EventArgs.Empty);
@@ -80,7 +69,7 @@ public unsafe class RuntimeTests
     [Fact]
     public void ExitListGrowsPastItsFirstSizeAndRunsLastRegisteredFirst()
     {
-        Start();
+        Module1.StartRuntime();
         calls = 0;
         order = "";
         Module1.atexit(&First);
